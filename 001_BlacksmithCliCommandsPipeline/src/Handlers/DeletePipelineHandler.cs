@@ -73,7 +73,7 @@ public class DeletePipelineHandler
         // A missing detail model also counts as "no runlets", so a failed detail lookup goes
         // straight to the pipeline delete.
         var runletsNotRunning =
-            pipelineModel.Runlets == null ||
+            pipelineModel?.Runlets == null ||
             pipelineModel.Runlets.Count == 0;
 
         if (runletsNotRunning)
@@ -236,7 +236,7 @@ public class DeletePipelineHandler
                     .Extract(
                         statusCode,
                         responseMessage,
-                        successMessage: "Pipeline deleted successfully",
+                        succeedMessage: "Pipeline deleted successfully",
                         operationType:
                             TargetHandlerOperationType.Delete);
 
