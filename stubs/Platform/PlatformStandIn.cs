@@ -11,6 +11,8 @@ public static class PlatformStandIn
 {
     public const string DefaultUrl = "http://localhost:5080";
 
+    public static void Main(string[] args) => Create(args).Run();
+
     /// <summary>Builds the service; "--urls" picks another address than <see cref="DefaultUrl"/>.</summary>
     public static WebApplication Create(string[] args)
     {
