@@ -102,6 +102,15 @@ public class DatasourceTests : CliTest
     }
 
     [Fact]
+    public async Task Create_stops_at_an_option_the_catalog_lacks()
+    {
+        await UseProfile();
+
+        Assert.Equal("Unable to get the data requested (404 NotFound)",
+            await Refused(() => new GetDatasourceMetadataDetailModelHandler(Services, "sql", "nope").ExecuteAsync()));
+    }
+
+    [Fact]
     public async Task Datasources_lists_the_tenants_datasources()
     {
         await UseProfile();
