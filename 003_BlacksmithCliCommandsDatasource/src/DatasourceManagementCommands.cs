@@ -125,11 +125,10 @@ internal static class DatasourceManagementCommands
 
                 var parameterDictionary = new Dictionary<string, object>();
 
-                // A repeated key keeps its last value. A token without "=" throws on index 1, and
-                // a value containing "=" is cut at the second "=".
+                // A repeated key keeps its last value. A token without "=" throws on index 1.
                 Array.ForEach(updatingDatasourceParameters, sourceString =>
                 {
-                    var keyValuePair = sourceString.Split("=");
+                    var keyValuePair = sourceString.Split("=", 2);
                     parameterDictionary[keyValuePair[0]] = keyValuePair[1];
                 });
 

@@ -12,9 +12,9 @@ public class DatasourceTests : CliTest
     {
     }
 
-    private async Task<string> NewDatasource() =>
+    private async Task<string> NewDatasource(string displayName = "Main db") =>
         (await Service(HttpMethod.Post, "datasources/sql/postgres",
-            new { displayName = "Main db", host = "db.local", port = "5432", database = "orders" }))!.AsObject().First().Key;
+            new { displayName, host = "db.local", port = "5432", database = "orders" }))!.AsObject().First().Key;
 
     private async Task<JsonObject?> Datasource(string datasourceId) =>
         (await Service(HttpMethod.Get, $"datasources/{datasourceId}"))?[datasourceId]?.AsObject();
@@ -115,11 +115,13 @@ public class DatasourceTests : CliTest
     {
         await UseProfile();
         var datasourceId = await NewDatasource();
+        var bracketedId = await NewDatasource("Line [EU]");
 
         var output = await Run("datasources");
 
         Assert.Matches($@"│ {datasourceId}\s+│ Main db", output);
-        Assert.Contains("Found 1 datasource(s)", output);
+        Assert.Matches($@"│ {bracketedId}\s+│ Line \[EU\]", output);
+        Assert.Contains("Found 2 datasource(s)", output);
     }
 
     [Fact]
@@ -136,15 +138,15 @@ public class DatasourceTests : CliTest
     }
 
     [Fact]
-    public async Task Update_changes_the_given_parameters()
+    public async Task Update_changes_the_given_parameters_and_keeps_a_value_holding_an_equals_sign_whole()
     {
         await UseProfile();
         var datasourceId = await NewDatasource();
 
-        Assert.Contains($"Datasource '{datasourceId}' updated", await Run($"datasource update {datasourceId} -p host=db2.local port=6543"));
+        Assert.Contains($"Datasource '{datasourceId}' updated", await Run($"datasource update {datasourceId} -p host=db2.local database=orders?sslmode=require"));
 
         var datasource = (await Datasource(datasourceId))!;
-        Assert.Equal(("db2.local", "6543", "orders"), (datasource["host"]!.ToString(), datasource["port"]!.ToString(), datasource["database"]!.ToString()));
+        Assert.Equal(("db2.local", "5432", "orders?sslmode=require"), (datasource["host"]!.ToString(), datasource["port"]!.ToString(), datasource["database"]!.ToString()));
     }
 
     [Fact]

@@ -39,15 +39,15 @@ public class ProfileTests : CliTest
     }
 
     [Fact]
-    public async Task Profiles_marks_the_active_profile()
+    public async Task Profiles_marks_the_active_profile_and_shows_square_brackets_as_typed()
     {
-        await UseProfile();
-        await Storage.WriteTenantSecurityContextFileAsync(new() { TenantId = "tenant-0002", UserId = "bob" });
+        await Storage.WriteTenantSecurityContextFileAsync(new() { TenantId = "tenant-0003", UserId = "carol", OtherInfo = "lab [test]" });
+        await Storage.WriteTenantSecurityContextFileAsync(new() { TenantId = "tenant-0002", UserId = "bob", OtherInfo = "lab [test]" });
 
         var output = await Run("profiles");
 
-        Assert.Matches(@"│\s+│ tester@tenant-\w+", output);
-        Assert.Matches(@"│\s+\*\s+│ bob@tenant-0002", output);
+        Assert.Matches(@"│\s+│ carol@tenant-0003\s+│ carol\s+│ lab \[test\]", output);
+        Assert.Matches(@"│\s+\*\s+│ bob@tenant-0002\s+│ bob\s+│ lab \[test\]", output);
     }
 
     [Fact]

@@ -60,9 +60,7 @@ namespace Blacksmith.Cli.Commands.Datasource.Handlers
                 // so the count matches the rows.
                 if (entry.Value.ContainsKey("displayName"))
                 {
-                    // The value goes into Spectre markup as it stands, so square brackets in a
-                    // name are read as markup tags.
-                    rowLabel2 = new Markup($"[yellow2]{entry.Value["displayName"]}[/]");
+                    rowLabel2 = new Markup($"[yellow2]{Markup.Escape(entry.Value["displayName"].ToString())}[/]");
                     datasourceName = entry.Value["displayName"].ToString();
                 }
 

@@ -35,18 +35,17 @@ namespace Blacksmith.Cli.Commands.Profile.Handlers
             {
                 if (item.Value.Active)
                 {
-                    // Active rows use Markup cells. Key, UserId and OtherInfo are therefore parsed
-                    // as markup in this row only.
+                    // Active rows use Markup cells; Key, UserId and OtherInfo are escaped as text.
                     var activeMarkup = new Markup("*".BeautifyReturn("green")).Centered();
-                    var keyMarkup = new Markup(item.Key);
-                    var userIdMarkup = new Markup(item.Value.UserId);
-                    var otherInfoMarkup = new Markup(item.Value.OtherInfo);
+                    var keyMarkup = new Markup(Markup.Escape(item.Key));
+                    var userIdMarkup = new Markup(Markup.Escape(item.Value.UserId));
+                    var otherInfoMarkup = new Markup(Markup.Escape(item.Value.OtherInfo));
                     table.AddRow(activeMarkup, keyMarkup, userIdMarkup, otherInfoMarkup);
                     continue;
                 }
 
                 // Inactive rows pass plain strings, leaving the first column empty.
-                table.AddRow(string.Empty, item.Key, item.Value.UserId, item.Value.OtherInfo);
+                table.AddRow(string.Empty, Markup.Escape(item.Key), Markup.Escape(item.Value.UserId), Markup.Escape(item.Value.OtherInfo));
             }
 
             AnsiConsole.Write(table);
