@@ -44,7 +44,7 @@ namespace Blacksmith.Cli.Commands.Profile.Handlers
                     continue;
                 }
 
-                // Inactive rows pass plain strings, leaving the first column empty.
+                // Inactive rows pass escaped strings, leaving the first column empty.
                 table.AddRow(string.Empty, Markup.Escape(item.Key), Markup.Escape(item.Value.UserId), Markup.Escape(item.Value.OtherInfo));
             }
 
