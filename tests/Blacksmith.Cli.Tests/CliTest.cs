@@ -96,8 +96,8 @@ public abstract class CliTest : IDisposable
         return JsonNode.Parse(await response.Content.ReadAsStringAsync())!["data"];
     }
 
-    protected async Task<string> NewPipeline() =>
-        (await Service(HttpMethod.Post, "pipelines", new { displayName = "Orders", description = "Order intake" }))!.AsObject().First().Key;
+    protected async Task<string> NewPipeline(string displayName = "Orders") =>
+        (await Service(HttpMethod.Post, "pipelines", new { displayName, description = "Order intake" }))!.AsObject().First().Key;
 
     protected async Task<string> Deploy(string pipelineId, string runletName) =>
         (await Service(HttpMethod.Post, "runlets",

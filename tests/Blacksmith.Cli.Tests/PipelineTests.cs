@@ -14,11 +14,13 @@ public class PipelineTests : CliTest
     {
         await UseProfile();
         var pipelineId = await NewPipeline();
+        var lineId = await NewPipeline("Line [EU]");
 
         var output = await Run("pipelines");
 
         Assert.Matches($@"│ {pipelineId}\s+│ Orders\s+│ Order intake", output);
-        Assert.Contains("Found 1 pipeline(s)", output);
+        Assert.Matches($@"│ {lineId}\s+│ Line \[EU]\s+│ Order intake", output);
+        Assert.Contains("Found 2 pipeline(s)", output);
     }
 
     [Fact]
@@ -26,9 +28,10 @@ public class PipelineTests : CliTest
     {
         await UseProfile();
 
-        var output = await Run("pipeline create --display-name Orders --description \"Order intake\"");
+        var output = await Run("pipeline create --display-name \"Orders [EU]\" --description \"Order intake [v2]\"");
 
         var pipelineId = Assert.Single((await Service(HttpMethod.Get, "pipelines"))!.AsObject()).Key;
+        Assert.Matches($@"│ {pipelineId}\s+│ Orders \[EU]\s+│ Order intake \[v2]", output);
         Assert.Contains($"Pipeline Id {pipelineId} created", output);
     }
 
@@ -48,13 +51,14 @@ public class PipelineTests : CliTest
     public async Task Info_with_runlets_groups_them_by_canal()
     {
         await UseProfile();
-        var pipelineId = await NewPipeline();
+        var pipelineId = await NewPipeline("Orders [EU]");
         var egressId = await Deploy(pipelineId, "http-forwarder");
         var ingressId = await Deploy(pipelineId, "tcp-listener");
 
         var output = await Run($"pipeline info {pipelineId} -r");
 
         Assert.Contains($"Pipeline Id       : {pipelineId}", output);
+        Assert.Contains("Display Name      : Orders [EU]", output);
         Assert.True(output.IndexOf($"tcp-listener ({ingressId})") < output.IndexOf($"http-forwarder ({egressId})"), output);
         Assert.DoesNotContain("tcp-listener", await Run($"pipeline info {pipelineId}"));
     }
@@ -80,10 +84,12 @@ public class PipelineTests : CliTest
     public async Task Status_start_and_stop_show_and_change_every_runlets_status()
     {
         await UseProfile();
-        var pipelineId = await NewPipeline();
+        var pipelineId = await NewPipeline("Orders [EU]");
         var runletId = await Deploy(pipelineId, "tcp-listener");
 
-        Assert.Matches($@"{runletId}\s+│ tcp-listener\s+│ My tcp-listener\s+│ ingress\s+│ stopped", await Run($"pipeline status {pipelineId}"));
+        var status = await Run($"pipeline status {pipelineId}");
+        Assert.Contains("Display Name  : Orders [EU]", status);
+        Assert.Matches($@"{runletId}\s+│ tcp-listener\s+│ My tcp-listener\s+│ ingress\s+│ stopped", status);
 
         Assert.Contains("Pipeline started successfully", await Run($"pipeline start {pipelineId}"));
         Assert.Matches($@"{runletId}.*│ running", await Run($"pipeline status {pipelineId}"));

@@ -107,9 +107,9 @@ public class CreatePipelineHandler
         foreach (var p in pipelineInfo)
         {
             table.AddRow(
-                "[green]" + p.Key + "[/]",
-                p.Value.DisplayName ?? "",
-                    p.Value.Description ?? ""
+                "[green]" + Markup.Escape(p.Key) + "[/]",
+                Markup.Escape(p.Value.DisplayName ?? ""),
+                    Markup.Escape(p.Value.Description ?? "")
                         );
 
             id = p.Key;

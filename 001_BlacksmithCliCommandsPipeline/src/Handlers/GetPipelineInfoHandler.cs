@@ -67,8 +67,8 @@ namespace Blacksmith.Cli.Commands.Pipeline.Handlers
             // Pipeline Info
             table.AddRow($"[bold deepskyblue1]Pipeline Id[/]       : {pipelineId.BeautifyReturn("green")}");
             table.AddEmptyRow();
-            table.AddRow($"[bold deepskyblue1]Display Name[/]      : {pipelineDetailModel.DisplayName.BeautifyReturn("green")}");
-            table.AddRow($"[bold deepskyblue1]Description[/]       : {pipelineDetailModel.Description.BeautifyReturn("green")}");
+            table.AddRow($"[bold deepskyblue1]Display Name[/]      : {Markup.Escape(pipelineDetailModel.DisplayName ?? "").BeautifyReturn("green")}");
+            table.AddRow($"[bold deepskyblue1]Description[/]       : {Markup.Escape(pipelineDetailModel.Description ?? "").BeautifyReturn("green")}");
             table.AddEmptyRow();
 
             // Runlets are fetched every time but only rendered when requested.
@@ -101,8 +101,8 @@ namespace Blacksmith.Cli.Commands.Pipeline.Handlers
 
         /// <summary>
         /// The comparison lowercases the runlet's canal but not the argument, so the argument has
-        /// to be lowercase. Any exception, such as a null canal, is swallowed and that group is
-        /// omitted.
+        /// to be lowercase. A runlet without a canal matches no group. Any exception is swallowed
+        /// and that group is omitted.
         /// </summary>
         private static void GetRunningRunlets(PipelineDetailModel pipelineDetailModel, Table runletsTable, string canal)
         {
@@ -113,7 +113,7 @@ namespace Blacksmith.Cli.Commands.Pipeline.Handlers
                 Color color = CanalTableColor.GetColor(canal);
 
                 var runningRunlets = pipelineDetailModel.Runlets
-                    .Where(x => x.Value.canal.ToLower().Equals(canal))
+                    .Where(x => x.Value.canal?.ToLower().Equals(canal) == true)
                     .ToDictionary(x => x.Key, x => x.Value);
 
                 runletsTable.RunletTables(runningRunlets);

@@ -61,7 +61,7 @@ namespace Blacksmith.Cli.Commands.Pipeline.Handlers
             {
                 // A null display name or description is shown as an empty cell rather than passed
                 // on as null.
-                table.AddRow($"[green]{item.Key}[/]", item.Value.DisplayName ?? "", item.Value.Description ?? "");
+                table.AddRow($"[green]{Markup.Escape(item.Key)}[/]", Markup.Escape(item.Value.DisplayName ?? ""), Markup.Escape(item.Value.Description ?? ""));
             }
 
             // Render the table to the console

@@ -91,9 +91,9 @@ public class GetPipelineStatusHandler : ICommandHandler
         result.AddEmptyRow();
         var pipelineIdMarkup = new Markup($"[{Color.White.ToMarkup()}]PipelineId    : {pipelineId.BeautifyReturn()} [/]");
         result.AddRow(pipelineIdMarkup);
-        var pipelineDisplayNameMarkup = new Markup($"[{Color.White.ToMarkup()}]Display Name  : {pipelineDetailModel.DisplayName.BeautifyReturn()} [/]");
+        var pipelineDisplayNameMarkup = new Markup($"[{Color.White.ToMarkup()}]Display Name  : {Markup.Escape(pipelineDetailModel.DisplayName ?? "").BeautifyReturn()} [/]");
         result.AddRow(pipelineDisplayNameMarkup);
-        var pipelineDescriptionMarkup = new Markup($"[{Color.White.ToMarkup()}]Description   : {pipelineDetailModel.Description.BeautifyReturn()} [/]");
+        var pipelineDescriptionMarkup = new Markup($"[{Color.White.ToMarkup()}]Description   : {Markup.Escape(pipelineDetailModel.Description ?? "").BeautifyReturn()} [/]");
         result.AddRow(pipelineDescriptionMarkup);
         result.AddEmptyRow();
 
