@@ -66,7 +66,7 @@ public class CreateDatasourceHandler: ICommandHandler
 
             var result = ValidateJsonFileAgainstDatsourceMetadata();
 
-            if (result != Array.Empty<string>())
+            if (result.Length != 0)
             {
                 var  message = $"Found unmatched parameters: {string.Join(", ", result)}. Check your datasource json file.";
                 throw new BlacksmithCliException(message, "red");

@@ -39,7 +39,7 @@ public class DeleteTenantDatasourceHandler: ICommandHandler
         var (statusCode, responseString) = await DeleteDatasourceAsync();
         // The status code and body are passed through as returned, and no exception is thrown here
         // for a failed status.
-        var responseMessage  = ResponseMessageTool.Extract(statusCode, responseString, TargetHandlerOperationType.Create);
+        var responseMessage  = ResponseMessageTool.Extract(statusCode, responseString, TargetHandlerOperationType.Delete);
         
         responseMessage.WriteResponse(statusCode,"");
         
