@@ -108,8 +108,8 @@ namespace Blacksmith.Common.Extensions
 {
     public static class JsonElementExtensions
     {
-        /// <summary>A JSON string as its text; any other JSON value as its raw JSON.</summary>
-        public static string JsonElementToString(this object value) =>
-            value is JsonElement { ValueKind: JsonValueKind.String } element ? element.GetString()! : value.ToString()!;
+        /// <summary>A JSON string as its text, null as empty; any other JSON value as its raw JSON.</summary>
+        public static string JsonElementToString(this object? value) =>
+            value is JsonElement { ValueKind: JsonValueKind.String } element ? element.GetString()! : value?.ToString() ?? "";
     }
 }

@@ -36,14 +36,15 @@ public class RunletTests : CliTest
         await UseProfile();
         var pipelineId = await NewPipeline();
         var file = Path.Combine(Home, "deploy.json");
-        File.WriteAllText(file, $$"""{"runletName": "tcp-listener", "pipelineId": "{{pipelineId}}", "displayName": "Intake", "parameters": {"port": "9000"} }""");
+        File.WriteAllText(file, $$"""{"runletName": "tcp-listener", "pipelineId": "{{pipelineId}}", "displayName": "Intake [EU]", "parameters": {"port": "9000"} }""");
 
         var output = await Run($"runlet deploy -f {file}");
 
         var (runletId, runlet) = Assert.Single((await Pipeline(pipelineId))["runlets"]!.AsObject());
         Assert.Contains($"Running Runlet Id   : {runletId}", output);
+        Assert.Contains("Runlet Name         : Intake [EU]", output);
         Assert.Matches(@"Canal\s+: ingress[\s\S]*│ pipelineId\s+│ " + pipelineId + @"[\s\S]*│ port\s+│ 9000", output);
-        Assert.Equal("Intake", runlet!["displayName"]!.ToString());
+        Assert.Equal("Intake [EU]", runlet!["displayName"]!.ToString());
     }
 
     [Fact]

@@ -79,7 +79,7 @@ public class DeployRunletHandler : ICommandHandler
 
             var runletJsonObj = obj.Data["runlet"];
 
-            table.AddRow(new Markup("[bold deepskyblue1]Runlet Name         :[/] " + runletJsonObj["displayName"].ToString().BeautifyReturn("green")));
+            table.AddRow(new Markup("[bold deepskyblue1]Runlet Name         :[/] " + Markup.Escape(runletJsonObj["displayName"].ToString()).BeautifyReturn("green")));
             table.AddRow(new Markup("[bold deepskyblue1]Canal               :[/] " + runletJsonObj["canal"].ToString().BeautifyReturn("green")));
 
             table.AddEmptyRow();
@@ -94,8 +94,8 @@ public class DeployRunletHandler : ICommandHandler
                 .AddColumn("Key".BeautifyReturn("green", "bold"))
                 .AddColumn("Value".BeautifyReturn("green", "bold"));
 
-            // These three keys are shown first in a fixed order. Each must be present, since its
-            // value is read with ToString.
+            // These three keys are shown first in a fixed order; a missing or null value shows
+            // as empty.
             ExtractParameterMarkups("displayName", parameters, out Markup parameterKeyMarkup, out Markup parameterValueMarkup);
             parametersTable.AddRow(parameterKeyMarkup, parameterValueMarkup);
 
@@ -129,6 +129,6 @@ public class DeployRunletHandler : ICommandHandler
     private static void ExtractParameterMarkups(string key, JsonObject runletParameterJsonObj, out Markup parameterKeyMarkup, out Markup parameterValueMarkup)
     {
         parameterKeyMarkup = new Markup(key.BeautifyReturn("rosybrown"));
-        parameterValueMarkup = new Markup(runletParameterJsonObj[key].ToString().BeautifyReturn("yellow2"));
+        parameterValueMarkup = new Markup(Markup.Escape(runletParameterJsonObj[key]?.ToString() ?? "").BeautifyReturn("yellow2"));
     }
 }
