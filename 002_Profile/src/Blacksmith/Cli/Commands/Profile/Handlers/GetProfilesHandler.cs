@@ -39,13 +39,13 @@ namespace Blacksmith.Cli.Commands.Profile.Handlers
                     var activeMarkup = new Markup("*".BeautifyReturn("green")).Centered();
                     var keyMarkup = new Markup(Markup.Escape(item.Key));
                     var userIdMarkup = new Markup(Markup.Escape(item.Value.UserId));
-                    var otherInfoMarkup = new Markup(Markup.Escape(item.Value.OtherInfo));
+                    var otherInfoMarkup = new Markup(Markup.Escape(item.Value.OtherInfo ?? ""));
                     table.AddRow(activeMarkup, keyMarkup, userIdMarkup, otherInfoMarkup);
                     continue;
                 }
 
                 // Inactive rows pass escaped strings, leaving the first column empty.
-                table.AddRow(string.Empty, Markup.Escape(item.Key), Markup.Escape(item.Value.UserId), Markup.Escape(item.Value.OtherInfo));
+                table.AddRow(string.Empty, Markup.Escape(item.Key), Markup.Escape(item.Value.UserId), Markup.Escape(item.Value.OtherInfo ?? ""));
             }
 
             AnsiConsole.Write(table);

@@ -28,17 +28,17 @@ namespace Blacksmith.Cli.Commands.Profile.Handlers
             var otherInfo = string.Empty;
 
             Console.Write("Tenant Id: ");
-            // Each prompt repeats until a non-blank line is entered.
-            while (string.IsNullOrWhiteSpace(tenantId = Console.ReadLine())) { }
+            // Each prompt repeats until a non-blank line is entered; the end of input stops the command.
+            while (string.IsNullOrWhiteSpace(tenantId = Console.ReadLine() ?? throw new BlacksmithCliException("Input ended before the profile was complete"))) { }
 
             Console.Write("User Id: ");
-            while (string.IsNullOrWhiteSpace(userId = Console.ReadLine())) { }
+            while (string.IsNullOrWhiteSpace(userId = Console.ReadLine() ?? throw new BlacksmithCliException("Input ended before the profile was complete"))) { }
 
             Console.Write("API Key: ");
-            while (string.IsNullOrWhiteSpace(apiKey = Console.ReadLine())) { }
+            while (string.IsNullOrWhiteSpace(apiKey = Console.ReadLine() ?? throw new BlacksmithCliException("Input ended before the profile was complete"))) { }
 
             Console.Write("Other useful info about this profile: ");
-            while (string.IsNullOrWhiteSpace(otherInfo = Console.ReadLine()))
+            while (string.IsNullOrWhiteSpace(otherInfo = Console.ReadLine() ?? throw new BlacksmithCliException("Input ended before the profile was complete")))
             { }
 
             var context = new TenantSecurityContext
