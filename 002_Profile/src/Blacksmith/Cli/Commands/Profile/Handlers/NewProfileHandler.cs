@@ -14,6 +14,7 @@ namespace Blacksmith.Cli.Commands.Profile.Handlers
     internal class NewProfileHandler
     {
         private readonly ILocalStorageService _localStorageService;
+        private const string InputEndedMessage = "Input ended before the profile was complete";
 
         internal NewProfileHandler(IServiceProvider serviceProvider)
         {
@@ -29,16 +30,16 @@ namespace Blacksmith.Cli.Commands.Profile.Handlers
 
             Console.Write("Tenant Id: ");
             // Each prompt repeats until a non-blank line is entered; the end of input stops the command.
-            while (string.IsNullOrWhiteSpace(tenantId = Console.ReadLine() ?? throw new BlacksmithCliException("Input ended before the profile was complete"))) { }
+            while (string.IsNullOrWhiteSpace(tenantId = Console.ReadLine() ?? throw new BlacksmithCliException(InputEndedMessage))) { }
 
             Console.Write("User Id: ");
-            while (string.IsNullOrWhiteSpace(userId = Console.ReadLine() ?? throw new BlacksmithCliException("Input ended before the profile was complete"))) { }
+            while (string.IsNullOrWhiteSpace(userId = Console.ReadLine() ?? throw new BlacksmithCliException(InputEndedMessage))) { }
 
             Console.Write("API Key: ");
-            while (string.IsNullOrWhiteSpace(apiKey = Console.ReadLine() ?? throw new BlacksmithCliException("Input ended before the profile was complete"))) { }
+            while (string.IsNullOrWhiteSpace(apiKey = Console.ReadLine() ?? throw new BlacksmithCliException(InputEndedMessage))) { }
 
             Console.Write("Other useful info about this profile: ");
-            while (string.IsNullOrWhiteSpace(otherInfo = Console.ReadLine() ?? throw new BlacksmithCliException("Input ended before the profile was complete")))
+            while (string.IsNullOrWhiteSpace(otherInfo = Console.ReadLine() ?? throw new BlacksmithCliException(InputEndedMessage)))
             { }
 
             var context = new TenantSecurityContext
