@@ -26,7 +26,7 @@ namespace Blacksmith.Cli.Core.Exceptions
             Throw("No active profile. Create one with 'profile new' or activate one with 'profile active'");
 
         [DoesNotReturn]
-        public static void THrowUnableToGetDataRequested(HttpStatusCode statusCode) =>
+        public static void ThrowUnableToGetDataRequested(HttpStatusCode statusCode) =>
             Throw("Unable to get the data requested", statusCode: statusCode);
     }
 }

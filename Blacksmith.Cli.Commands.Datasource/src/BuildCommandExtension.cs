@@ -28,20 +28,20 @@ internal static class BuildCommandExtension
 
     private static void BuildDatasourcesCommand(RootCommand rootCommand)
     {
-        var runletManagementCommand =
+        var datasourcesCommand =
             CommandGenerator.CreateCommand("datasources", "List all available datasource identifiers in a tenant");
-        rootCommand.AddCommand(runletManagementCommand);
+        rootCommand.AddCommand(datasourcesCommand);
 
 
         // The service provider is supplied by the shared DI binder; ShieldExecutor wraps the
         // handler run.
-        runletManagementCommand.SetHandler(
+        datasourcesCommand.SetHandler(
             async (IServiceProvider serviceProvider) =>
             {
                 await ShieldExecutor.Execute(async () =>
                 {
-                    var getTenantRunlets = new ListTenantDatasourceHandler(serviceProvider);
-                    await getTenantRunlets.ExecuteAsync();
+                    var listTenantDatasources = new ListTenantDatasourceHandler(serviceProvider);
+                    await listTenantDatasources.ExecuteAsync();
                 });
             },
             CliBinderBaseSingleton.Instance.DIBinder

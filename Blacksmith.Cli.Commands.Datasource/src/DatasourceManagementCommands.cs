@@ -49,8 +49,8 @@ internal static class DatasourceManagementCommands
                     // progress output.
                     await ShieldExecutor.Execute(async () =>
                     {
-                        var deleteRunlet = new DeleteTenantDatasourceHandler(serviceProvider, datasourceId);
-                        await deleteRunlet.ExecuteAsync();
+                        var deleteDatasourceHandler = new DeleteTenantDatasourceHandler(serviceProvider, datasourceId);
+                        await deleteDatasourceHandler.ExecuteAsync();
                     });
 
                 },
@@ -79,8 +79,8 @@ internal static class DatasourceManagementCommands
             {
                 await ShieldExecutor.Execute(async () =>
                 {
-                    var getRunletInfo = new GetDatasourceInfoHandler(serviceProvider, datasourceId, showJson, outputToFile);
-                    await getRunletInfo.ExecuteAsync();
+                    var getDatasourceInfo = new GetDatasourceInfoHandler(serviceProvider, datasourceId, showJson, outputToFile);
+                    await getDatasourceInfo.ExecuteAsync();
                 });
 
             },

@@ -39,8 +39,8 @@ internal static class DatasourceMetadataCommands
         {
             await ShieldExecutor.Execute(async () =>
             {
-                var getTenantRunlets = new GetDatasourceMetadataTypeListHandler(serviceProvider);
-                await getTenantRunlets.ExecuteAsync();
+                var getDatasourceMetadataTypeList = new GetDatasourceMetadataTypeListHandler(serviceProvider);
+                await getDatasourceMetadataTypeList.ExecuteAsync();
             });
         }, CliBinderBaseSingleton.Instance.DIBinder);
     }
@@ -59,9 +59,9 @@ internal static class DatasourceMetadataCommands
         {
             await ShieldExecutor.Execute(async () =>
             {
-                var getRunletType = new GetDatasourceMetadataOptionListHandler(serviceProvider, typeName);
+                var getDatasourceMetadataOptionList = new GetDatasourceMetadataOptionListHandler(serviceProvider, typeName);
 
-                await getRunletType.ExecuteAsync();
+                await getDatasourceMetadataOptionList.ExecuteAsync();
             });
 
         }, CliBinderBaseSingleton.Instance.DIBinder, getCatalogTypeArgument);

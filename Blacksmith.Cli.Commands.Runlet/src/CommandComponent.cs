@@ -27,14 +27,14 @@ internal static class BuildRunletCommandExtension
         RestartRunletCommand(runletCommand);
 
         // Registered last, so "info" follows the lifecycle commands under "runlet".
-        GetRunleInfoCommand(runletCommand);
+        GetRunletInfoCommand(runletCommand);
     }
 
     /// <summary>
     /// Builds "runlet info &lt;runningRunletId&gt;". Unlike the lifecycle commands it takes no
     /// pipeline id, only the running runlet id.
     /// </summary>
-    private static void GetRunleInfoCommand(Command parentCommand)
+    private static void GetRunletInfoCommand(Command parentCommand)
     {
         Command childCommand = CommandGenerator.CreateCommand("info", "Gets the running runlet information");
         parentCommand.Add(childCommand);

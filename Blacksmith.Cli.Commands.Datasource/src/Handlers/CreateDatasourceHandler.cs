@@ -64,7 +64,7 @@ public class CreateDatasourceHandler: ICommandHandler
             // merged.
             _userDatasourceParameters = await FileReaderWriterTool.ReadAsync<Dictionary<string, object>>(_jsonFileInfo.FullName);
 
-            var result = ValidateJsonFileAgainstDatsourceMetadata();
+            var result = ValidateJsonFileAgainstDatasourceMetadata();
 
             if (result.Length != 0)
             {
@@ -87,7 +87,7 @@ public class CreateDatasourceHandler: ICommandHandler
     /// Returns the metadata keys that the file does not supply, so extra keys in the file are not
     /// reported. For example, metadata {host, port} and file {host, user} returns ["port"].
     /// </summary>
-    private string[] ValidateJsonFileAgainstDatsourceMetadata()
+    private string[] ValidateJsonFileAgainstDatasourceMetadata()
     {
         var userDefinedKeyList = _userDatasourceParameters.Select(x => x.Key).ToList();
         var metadataKeyList = _datasourceMetadata.Parameters.Select(x => x.Key).ToList();

@@ -52,7 +52,7 @@ public class GetDatasourceMetadataDetailModelHandler: ICommandHandlerResult<Data
         // Any status other than 200 OK ends the command, and the body is not parsed.
         if (statusCode != HttpStatusCode.OK)
         {
-            BlacksmithCliException.THrowUnableToGetDataRequested(statusCode);
+            BlacksmithCliException.ThrowUnableToGetDataRequested(statusCode);
         }
 
         var result = JsonSerializerTool.Deserialize<ResponseMessage>(responseString);

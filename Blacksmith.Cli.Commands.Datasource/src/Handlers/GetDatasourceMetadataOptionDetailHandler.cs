@@ -64,7 +64,7 @@ public class GetDatasourceMetadataOptionDetailHandler: ICommandHandler
         // Any status other than 200 OK ends the command before the body is parsed.
         if (statusCode != HttpStatusCode.OK)
         {
-            BlacksmithCliException.THrowUnableToGetDataRequested(statusCode);
+            BlacksmithCliException.ThrowUnableToGetDataRequested(statusCode);
         }
 
         var result = JsonSerializerTool.Deserialize<ResponseMessage>(responseString);

@@ -50,11 +50,11 @@ public class GetDatasourceMetadataOptionListHandler: ICommandHandler
         // Any status other than 200 OK ends the command, so no empty table is printed.
         if (statusCode != HttpStatusCode.OK)
         {
-            BlacksmithCliException.THrowUnableToGetDataRequested(statusCode);
+            BlacksmithCliException.ThrowUnableToGetDataRequested(statusCode);
         }
 
         var result = JsonSerializerTool.Deserialize<ResponseMessage>(responseString);
-        var datasources = result.DeserializeDataProperty<Dictionary<string,DatasourceMetadataDto>>();
+        var datasourceOptions = result.DeserializeDataProperty<Dictionary<string,DatasourceMetadataDto>>();
         
         var table = new Table();
         table.ShowFooters = true;
@@ -62,7 +62,7 @@ public class GetDatasourceMetadataOptionListHandler: ICommandHandler
         
         // Only the dictionary keys, which are the option names, are shown. The metadata values are
         // not printed.
-        foreach (var keyvalue in datasources)
+        foreach (var keyvalue in datasourceOptions)
         {
             table.AddRow(keyvalue.Key.BeautifyReturn("green"));
         }
@@ -71,6 +71,6 @@ public class GetDatasourceMetadataOptionListHandler: ICommandHandler
         
         // Prints a blank line, then a count of the options found, which is 0 for an empty result.
         Colorful.Console.WriteLine();
-        $"Found {datasources.Count()} option(s)".BeautifyLine("green");
+        $"Found {datasourceOptions.Count()} option(s)".BeautifyLine("green");
     }
 }

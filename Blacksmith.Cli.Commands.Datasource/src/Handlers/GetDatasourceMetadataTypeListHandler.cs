@@ -44,7 +44,7 @@ namespace Blacksmith.Cli.Commands.Datasource.Handlers
 
             // Anything but 200 throws here, so the body is only parsed as a ResponseMessage on
             // success.
-            if (statusCode != System.Net.HttpStatusCode.OK) BlacksmithCliException.THrowUnableToGetDataRequested(statusCode);
+            if (statusCode != System.Net.HttpStatusCode.OK) BlacksmithCliException.ThrowUnableToGetDataRequested(statusCode);
 
             // Every entry is shown as one row; an empty array prints a table with no rows and
             // "Found 0 type(s)".

@@ -51,20 +51,20 @@ namespace Blacksmith.Cli.Commands.Datasource.Handlers
 
             foreach (var entry in datasources)
             {
-                var rowLabel1 = new Markup($"[rosybrown]{entry.Key}[/]");
-                var rowLabel2 = new Markup("");
+                var idMarkup = new Markup($"[rosybrown]{entry.Key}[/]");
+                var displayNameMarkup = new Markup("");
                 // Only assigned here and not read by the table; the displayed name comes from
-                // rowLabel2.
+                // displayNameMarkup.
                 var datasourceName = string.Empty;
                 // A data source without displayName still gets a row, with an empty second cell,
                 // so the count matches the rows.
                 if (entry.Value.ContainsKey("displayName"))
                 {
-                    rowLabel2 = new Markup($"[yellow2]{Markup.Escape(entry.Value["displayName"].ToString())}[/]");
+                    displayNameMarkup = new Markup($"[yellow2]{Markup.Escape(entry.Value["displayName"].ToString())}[/]");
                     datasourceName = entry.Value["displayName"].ToString();
                 }
 
-                table.AddRow(rowLabel1, rowLabel2);
+                table.AddRow(idMarkup, displayNameMarkup);
             }
 
             AnsiConsole.Write(table);

@@ -79,14 +79,14 @@ public class DeletePipelineHandler
         if (runletsNotRunning)
         {
             // Go ahead and delete pipeline
-            var (firstStatusCode,
+            var (deleteStatusCode,
                 serviceResponseMessage) =
                     await DeletePipelineAsync(
                         securityContext);
 
             serviceResponseMessage
                 .WriteResponse(
-                    statusCode: firstStatusCode,
+                    statusCode: deleteStatusCode,
                     "");
 
             return;
@@ -108,8 +108,8 @@ public class DeletePipelineHandler
         // Delete running runlets
         foreach (var runningRunlet in pipelineModel.Runlets)
         {
-            var (secondStatusCode,
-                secondResponseMessage) =
+            var (runletStatusCode,
+                runletResponseMessage) =
                     await _serviceClient
                         .Runlet
                         .Deployment
@@ -121,7 +121,7 @@ public class DeletePipelineHandler
             // A runlet counts as deleted only on 204 NoContent; the loop keeps going after a
             // failure, so other runlets may already be gone.
             deleteStatus[runningRunlet.Key] =
-                secondStatusCode == HttpStatusCode.NoContent;
+                runletStatusCode == HttpStatusCode.NoContent;
         }
 
         // Check if any runlet was not deleted

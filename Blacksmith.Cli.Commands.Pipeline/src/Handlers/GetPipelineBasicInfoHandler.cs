@@ -112,11 +112,11 @@ namespace Blacksmith.Cli.Commands.Pipeline.Handlers
         {
             try
             {
-                var runningIngressRunlets = pipelineDetailModel.Runlets
+                var runningRunlets = pipelineDetailModel.Runlets
                     .Where(x => x.Value.canal.ToLower().Equals(canal))
                     .ToDictionary(x => x.Key, x => x.Value);
 
-                RunletTable(runletsTable, runningIngressRunlets, color);
+                RunletTable(runletsTable, runningRunlets, color);
 
                 runletsTable.AddEmptyRow();
             }
@@ -172,10 +172,10 @@ namespace Blacksmith.Cli.Commands.Pipeline.Handlers
             var foundKey = runningRunletInfo.Value.parameters.TryGetValue(key, out keyValue);
             if(foundKey && keyValue is JsonElement)
             {
-                var ketValueAsString = keyValue.JsonElementToString();
+                var keyValueAsString = keyValue.JsonElementToString();
 
                 var keyMarkup = new Markup($"[{color.ToMarkup()}]{key}[/]");
-                var keyStringValueMarkup = new Markup($"[{color.ToMarkup()}]{ketValueAsString}[/]");
+                var keyStringValueMarkup = new Markup($"[{color.ToMarkup()}]{keyValueAsString}[/]");
                 runletInfoTable.AddRow(keyMarkup, keyStringValueMarkup);
 
                 runningRunletInfo.Value.parameters.Remove(key);

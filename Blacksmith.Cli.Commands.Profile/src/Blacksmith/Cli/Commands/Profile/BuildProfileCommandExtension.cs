@@ -31,7 +31,7 @@ namespace Blacksmith.Cli.Commands.Profile
             // "active" has no handler of its own and only groups "set-profile" and "interactive".
             var activeCommand = ActivateTenantProfileParentCommand(tenantProfileCommand);
             ActivateTenantProfileManuallyCommand(activeCommand);
-            ActivateTenanrProfileInteractivelyCommand(activeCommand);
+            ActivateTenantProfileInteractivelyCommand(activeCommand);
 
             DeleteProfileCommand(tenantProfileCommand);
 
@@ -119,7 +119,7 @@ namespace Blacksmith.Cli.Commands.Profile
         }
 
 
-        private static void ActivateTenanrProfileInteractivelyCommand(Command activeCommand)
+        private static void ActivateTenantProfileInteractivelyCommand(Command activeCommand)
         {
             Command activateInteractiveCommand = CommandGenerator.CreateCommand("interactive", "Activate a profile interactively");
 

@@ -31,78 +31,78 @@ namespace Blacksmith.Cli.Commands.Profile.Handlers
 
             // Set when any field gets input. If it stays false, the edit stops with a warning and
             // nothing is saved.
-            var architectCallClientSecretIsPresent = false;
+            var anyFieldEdited = false;
             // FirstOrDefault on the dictionary yields a default pair with a null Key when no
             // profile is active, which is checked next.
-            var key = context.Security.FirstOrDefault(x => x.Value.Active);
+            var activeProfile = context.Security.FirstOrDefault(x => x.Value.Active);
 
 
-            if (key.Key == null)
+            if (activeProfile.Key == null)
             {
                 BlacksmithCliException.Throw("Invalid profile or there's no profile active to edit");
             }
 
-            $"You are about to edit tenant profile '{key.Key.Split(":")[0]}'".BeautifyLine("green");
+            $"You are about to edit tenant profile '{activeProfile.Key.Split(":")[0]}'".BeautifyLine("green");
             AnsiConsole.WriteLine();
 
             "Edit Tenant Id ".Beautify("bold deepskyblue1");
-            $"({key.Value.TenantId})".BeautifyLine("deepskyblue1");
+            $"({activeProfile.Value.TenantId})".BeautifyLine("deepskyblue1");
             Console.Write("(press enter to skip)   : ");
             var tenantId = Console.ReadLine();
 
             if (!string.IsNullOrEmpty(tenantId))
             {
-                key.Value.TenantId = tenantId;
-                architectCallClientSecretIsPresent = true;
+                activeProfile.Value.TenantId = tenantId;
+                anyFieldEdited = true;
             }
             Console.WriteLine();
 
 
             "Edit User Id ".Beautify("bold deepskyblue1");
-            $"({key.Value.UserId})".BeautifyLine("deepskyblue1");
+            $"({activeProfile.Value.UserId})".BeautifyLine("deepskyblue1");
             Console.Write("(press enter to skip)   : ");
             var userId = Console.ReadLine();
 
             if (!string.IsNullOrEmpty(userId))
             {
-                key.Value.UserId = userId;
-                architectCallClientSecretIsPresent = true;
+                activeProfile.Value.UserId = userId;
+                anyFieldEdited = true;
             }
             Console.WriteLine();
 
 
             "Edit API Key ".Beautify("bold deepskyblue1");
-            $"({key.Value.ApiKey})".BeautifyLine("deepskyblue1");
+            $"({activeProfile.Value.ApiKey})".BeautifyLine("deepskyblue1");
             Console.Write("(press enter to skip)   : ");
             var apiKey = Console.ReadLine();
 
             if (!string.IsNullOrEmpty(apiKey))
             {
-                key.Value.ApiKey = apiKey;
-                architectCallClientSecretIsPresent = true;
+                activeProfile.Value.ApiKey = apiKey;
+                anyFieldEdited = true;
             }
             Console.WriteLine();
 
 
             "Edit Other Info. ".Beautify("bold deepskyblue1");
-            $"({key.Value.OtherInfo})".BeautifyLine("deepskyblue1");
+            $"({activeProfile.Value.OtherInfo})".BeautifyLine("deepskyblue1");
             Console.Write("(press enter to skip)   : ");
             var otherInfo = Console.ReadLine();
 
             if (!string.IsNullOrEmpty(otherInfo))
             {
-                key.Value.OtherInfo = otherInfo;
-                architectCallClientSecretIsPresent = true;
+                activeProfile.Value.OtherInfo = otherInfo;
+                anyFieldEdited = true;
             }
             Console.WriteLine();
 
-            if (!architectCallClientSecretIsPresent)
+            if (!anyFieldEdited)
             {
                 BlacksmithCliException.Throw("Operation cancelled. Nothing was changed", "yellow2");
             }
 
             // Built from the raw inputs, so fields the user skipped are null or empty here.
-            var securitityContext = new TenantSecurityContext
+            var securityContext = new TenantSecurityContext
             {
                 ApiKey = apiKey,
                 OtherInfo = otherInfo,
@@ -111,7 +111,7 @@ namespace Blacksmith.Cli.Commands.Profile.Handlers
             };
 
             // The update is addressed by the active profile's key.
-            await _localStorageService.UpdateProfileAsync(key.Key, securitityContext);
+            await _localStorageService.UpdateProfileAsync(activeProfile.Key, securityContext);
             "Profile needs updating".BeautifyLine("green");
         }
     }
