@@ -91,9 +91,7 @@ public class CreateDatasourceHandler: ICommandHandler
     {
         var userDefinedKeyList = _userDatasourceParameters.Select(x => x.Key).ToList();
         var metadataKeyList = _datasourceMetadata.Parameters.Select(x => x.Key).ToList();
-        var result = metadataKeyList.Where(metadata => userDefinedKeyList.All(ud => ud != metadata)).ToArray();
-
-        return result;
+        return metadataKeyList.Where(metadata => userDefinedKeyList.All(ud => ud != metadata)).ToArray();
     }
 
     /// <summary>
@@ -129,7 +127,6 @@ public class CreateDatasourceHandler: ICommandHandler
 
         var securityCtx = tenantSecurityContext.GetProfileContext();
             
-        var (statusCode, responseString) = await _serviceClient.Datasource.Tenant.CreateDatasourceAsync(securityCtx, _dsType, _dsOption, datasourceJsonObject); 
-        return (statusCode, responseString);
+        return await _serviceClient.Datasource.Tenant.CreateDatasourceAsync(securityCtx, _dsType, _dsOption, datasourceJsonObject);
     }
 }

@@ -55,8 +55,7 @@ public class DeleteTenantDatasourceHandler: ICommandHandler
         
         var securityCtx = tenantSecurityContext.GetProfileContext();
         
-        var (statusCode, responseString) = await _serviceClient.Datasource
+        return await _serviceClient.Datasource
           .Tenant.DeleteDatasourceAsync(securityCtx, _datasourceId);
-        return (statusCode, responseString);
     }
 }

@@ -86,7 +86,6 @@ public class GetDatasourceInfoHandler: ICommandHandler
         }
 
         responseMessage = JsonSerializerTool.Deserialize<ResponseMessage>(responseString);
-        var datasourceDict= responseMessage.DeserializeDataProperty<Dictionary<string, JsonObject>>();
-        return datasourceDict;
+        return responseMessage.DeserializeDataProperty<Dictionary<string, JsonObject>>();
     }
 }

@@ -53,15 +53,11 @@ namespace Blacksmith.Cli.Commands.Datasource.Handlers
             {
                 var idMarkup = new Markup($"[rosybrown]{entry.Key}[/]");
                 var displayNameMarkup = new Markup("");
-                // Only assigned here and not read by the table; the displayed name comes from
-                // displayNameMarkup.
-                var datasourceName = string.Empty;
                 // A data source without displayName still gets a row, with an empty second cell,
                 // so the count matches the rows.
                 if (entry.Value.ContainsKey("displayName"))
                 {
                     displayNameMarkup = new Markup($"[yellow2]{Markup.Escape(entry.Value["displayName"].ToString())}[/]");
-                    datasourceName = entry.Value["displayName"].ToString();
                 }
 
                 table.AddRow(idMarkup, displayNameMarkup);
@@ -90,9 +86,7 @@ namespace Blacksmith.Cli.Commands.Datasource.Handlers
             // property can be read as a dictionary.
             response = JsonSerializerTool.Deserialize<ResponseMessage>(responseRawMessage);
 
-            var datasources = response.DeserializeDataProperty<Dictionary<string, JsonObject>>();
-
-            return datasources;
+            return response.DeserializeDataProperty<Dictionary<string, JsonObject>>();
         }
     }
 }

@@ -108,10 +108,6 @@ namespace Blacksmith.Cli.Commands.Pipeline.Handlers
         {
             try
             {
-                // This color is computed but never passed on to RunletTables, which is called
-                // without it.
-                Color color = CanalTableColor.GetColor(canal);
-
                 var runningRunlets = pipelineDetailModel.Runlets
                     .Where(x => x.Value.canal?.ToLower().Equals(canal) == true)
                     .ToDictionary(x => x.Key, x => x.Value);

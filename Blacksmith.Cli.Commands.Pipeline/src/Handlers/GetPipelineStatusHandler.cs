@@ -116,7 +116,6 @@ public class GetPipelineStatusHandler : ICommandHandler
     {
         try
         {
-            var color = CanalTableColor.GetColor(canal);
             var addedRunlets = pipelineDetailModel.Runlets.Where(x => x.Value.canal.ToLower().Equals(canal)).ToDictionary(x => x.Key, x => x.Value);
             UITables.RunletTables(runletsTable, addedRunlets);
             runletsTable.AddEmptyRow();
