@@ -67,7 +67,7 @@ public class ProfileTests : CliTest
     public async Task Interactive_activates_the_chosen_profile()
     {
         await UseProfile();
-        await Storage.WriteTenantSecurityContextFileAsync(new() { TenantId = "tenant-0002", UserId = "bob" });
+        await Storage.WriteTenantSecurityContextFileAsync(new() { TenantId = "tenant-0002", UserId = "bob", OtherInfo = "lab [test]" });
         await Run($"profile active set-profile tester@{TenantId}");
 
         await Run("profile active interactive", keys: "↓\n");
@@ -89,12 +89,12 @@ public class ProfileTests : CliTest
     [Fact]
     public async Task Edit_changes_the_entered_fields_and_keeps_the_skipped_ones()
     {
-        await UseProfile();
+        await Storage.WriteTenantSecurityContextFileAsync(new() { TenantId = TenantId, UserId = "tester", ApiKey = "key", OtherInfo = "lab [test]" });
 
         await Run("profile edit", "\n\nnew-key\n\n");
 
         var (_, profile) = (await Storage.ReadTenantSecurityContextFile()).GetActive();
-        Assert.Equal((TenantId, "tester", "new-key", "tests"), (profile.TenantId, profile.UserId, profile.ApiKey, profile.OtherInfo));
+        Assert.Equal((TenantId, "tester", "new-key", "lab [test]"), (profile.TenantId, profile.UserId, profile.ApiKey, profile.OtherInfo));
     }
 
     [Fact]

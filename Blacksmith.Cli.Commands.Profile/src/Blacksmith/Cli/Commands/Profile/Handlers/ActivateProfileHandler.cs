@@ -61,7 +61,7 @@ namespace Blacksmith.Cli.Commands.Profile.Handlers
            .Title("Select a tenant profile to use:")
            .PageSize(10)
            .MoreChoicesText("[rosybrown](Move up and down to reveal more profiles)[/]")
-           .AddChoices(profileList.ToArray());
+           .AddChoices(profileList.ToArray()).UseConverter(Markup.Escape);
 
             string choice = AnsiConsole.Prompt(prompt);
             // A key that itself contains ':' would be cut at its first ':'.

@@ -42,11 +42,11 @@ namespace Blacksmith.Cli.Commands.Profile.Handlers
                 BlacksmithCliException.Throw("Invalid profile or there's no profile active to edit");
             }
 
-            $"You are about to edit tenant profile '{activeProfile.Key.Split(":")[0]}'".BeautifyLine("green");
+            $"You are about to edit tenant profile '{activeProfile.Key.Split(":")[0]}'".BeautifyLineEscapeMarkup("green");
             AnsiConsole.WriteLine();
 
             "Edit Tenant Id ".Beautify("bold deepskyblue1");
-            $"({activeProfile.Value.TenantId})".BeautifyLine("deepskyblue1");
+            $"({activeProfile.Value.TenantId})".BeautifyLineEscapeMarkup("deepskyblue1");
             Console.Write("(press enter to skip)   : ");
             var tenantId = Console.ReadLine();
 
@@ -59,7 +59,7 @@ namespace Blacksmith.Cli.Commands.Profile.Handlers
 
 
             "Edit User Id ".Beautify("bold deepskyblue1");
-            $"({activeProfile.Value.UserId})".BeautifyLine("deepskyblue1");
+            $"({activeProfile.Value.UserId})".BeautifyLineEscapeMarkup("deepskyblue1");
             Console.Write("(press enter to skip)   : ");
             var userId = Console.ReadLine();
 
@@ -72,7 +72,7 @@ namespace Blacksmith.Cli.Commands.Profile.Handlers
 
 
             "Edit API Key ".Beautify("bold deepskyblue1");
-            $"({activeProfile.Value.ApiKey})".BeautifyLine("deepskyblue1");
+            $"({activeProfile.Value.ApiKey})".BeautifyLineEscapeMarkup("deepskyblue1");
             Console.Write("(press enter to skip)   : ");
             var apiKey = Console.ReadLine();
 
@@ -85,7 +85,7 @@ namespace Blacksmith.Cli.Commands.Profile.Handlers
 
 
             "Edit Other Info. ".Beautify("bold deepskyblue1");
-            $"({activeProfile.Value.OtherInfo})".BeautifyLine("deepskyblue1");
+            $"({activeProfile.Value.OtherInfo})".BeautifyLineEscapeMarkup("deepskyblue1");
             Console.Write("(press enter to skip)   : ");
             var otherInfo = Console.ReadLine();
 
